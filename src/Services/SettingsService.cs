@@ -71,4 +71,20 @@ public class SettingsService
         }
         finally { if (File.Exists(temporaryPath)) File.Delete(temporaryPath); }
     }
+
+    /// <summary>
+    /// Saves the settings and tells whether path names another folder than the library in use; a
+    /// blank path means no change. The move itself records the new path.
+    /// </summary>
+    public bool SaveLibrary(string path)
+    {
+        Save();
+        if (string.IsNullOrWhiteSpace(path))
+            return false;
+        var current = string.IsNullOrWhiteSpace(Settings.GameLibraryPath)
+            ? Path.Combine(_settingsDirectory, "Games")
+            : Settings.GameLibraryPath;
+        return !Path.TrimEndingDirectorySeparator(Path.GetFullPath(path)).Equals(
+            Path.TrimEndingDirectorySeparator(Path.GetFullPath(current)), StringComparison.OrdinalIgnoreCase);
+    }
 }

@@ -69,6 +69,15 @@ public partial class SettingsWindow : ThemedWindow
         bool moved = false;
         try
         {
+            _settingsService.Settings.StartMaximized = StartMaximizedCheckBox.IsChecked == true;
+            _settingsService.Settings.CloseTalmerelWhenGameStarts = CloseWhenGameStartsCheckBox.IsChecked == true;
+            _settingsService.Settings.AutomaticUpdateChecks = AutomaticChecksCheckBox.IsChecked == true;
+            _settingsService.Settings.UpdateCheckIntervalMinutes = CheckIntervalCombo.SelectedIndex switch
+            {
+                0 => 15,
+                2 => 60,
+                _ => 30
+            };
             bool libraryChanged = _settingsService.SaveLibrary(LibraryPathText.Text.Trim());
             if (libraryChanged)
             {
@@ -101,35 +110,14 @@ public partial class SettingsWindow : ThemedWindow
                         CancelButton.IsEnabled = false;
                     });
                 }
-                // The same token goes to Task.Run and to Migrate, so a cancel before the worker
-                // starts also ends as OperationCanceledException.
-                LibraryMoveResult result = await Task.Run(() =>
-                    _library.Migrate(_settingsService.Settings, GameDownloadService.InstallLockPath, Report, StartCommit, cancellation.Token),
-                    cancellation.Token);
-                switch (result.State)
-                {
-                    case LibraryMoveState.Applied:
-                        moved = true;
-                        LibraryResultMessage = "Biblioteca movida y catálogos recuperados de respaldo.";
-                        break;
-                    // Closes at once with the message kept for the caller; the finally still runs
-                    // but leaves the inputs locked because moved is true.
-                    case LibraryMoveState.NeedsRestart:
-                        moved = true;
-                        LibraryResultMessage = result.Message;
-                        DialogResult = true;
-                        return;
-                    // Unavailable and Failed return without setting DialogResult, so the window
-                    // stays open and the finally re-enables the inputs.
-                    case LibraryMoveState.Unavailable:
-                        LibraryStatusText.Text = result.Message;
-                        MessageBox.Show(result.Message, "ALMACENAMIENTO OCUPADO", MessageBoxButton.OK, MessageBoxImage.Warning);
-                        return;
-                    case LibraryMoveState.Failed:
-                        LibraryStatusText.Text = result.Message;
-                        MessageBox.Show(result.Message, "NO SE HA MOVIDO LA BIBLIOTECA", MessageBoxButton.OK, MessageBoxImage.Error);
-                        return;
-                }
+                // MoveAsync runs on a worker thread and takes the token itself, so a cancel before
+                // it starts also ends as OperationCanceledException; either result closes the window.
+                LibraryMoveResult result = await _library.MoveAsync(
+                    LibraryPathText.Text.Trim(), new Progress<string>(Report), cancellation.Token, StartCommit);
+                moved = true;
+                LibraryResultMessage = result.Message;
+                // The move is over, so Window_Closing lets DialogResult close the window.
+                _moving = false;
             }
             DialogResult = true;
         }

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Talmerel;
+
+public partial class App : Application
+{
+}

@@ -118,6 +118,24 @@ public class AccountTests
         Assert.False(string.IsNullOrWhiteSpace(failing.Message));
     }
 
+    [Fact]
+    public async Task ATokenThatCannotBeStoredIsRefused()
+    {
+        using var setup = new Setup();
+        using var account = new AccountService(setup.Root, new Answering(
+            "{\"token\":\"" + new string('A', 64) + "\",\"user\":\"ana\",\"device_id\":\"d\",\"expires_at\":\"2099-01-01T00:00:00+00:00\"}"));
+
+        await Assert.ThrowsAsync<AccountException>(() => account.LoginAsync("ana", Setup.Password, false));
+
+        Assert.False(account.HasSession);
+    }
+
+    private sealed class Answering(string json) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token) =>
+            Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent(json) });
+    }
+
     [Theory]
     [InlineData("https://belvezo.example/talmerel/api/v1/releases/12/download", true)]
     [InlineData("http://belvezo.example/talmerel/api/v1/releases/12/download", false)]

@@ -28,6 +28,20 @@ public class GameInstallTests
     }
 
     [Fact]
+    public async Task ACustomLibraryWorksInItsOwnWorkFolder()
+    {
+        using var setup = await Setup.SignedIn();
+        setup.Settings.Settings.GameLibraryPath = Directory.CreateDirectory(Path.Combine(setup.Root, "Biblioteca")).FullName;
+
+        await setup.Installer.InstallAsync(setup.Publish(1, "1.0", ("Aurora.exe", "v1")));
+
+        Assert.True(File.Exists(Path.Combine(setup.Root, "Biblioteca", "aurora", "Aurora.exe")));
+        Assert.Equal(["aurora"], setup.Library.KnownGames.Keys);
+        Assert.Empty(Directory.GetFiles(Path.Combine(setup.Root, "Biblioteca", ".talmerel-work"), "*", SearchOption.AllDirectories));
+        Assert.False(Directory.Exists(Path.Combine(setup.Root, "Temp")));
+    }
+
+    [Fact]
     public async Task AnUpdateReplacesThePackageAndKeepsTheUsersFiles()
     {
         using var setup = await Setup.SignedIn();

@@ -439,6 +439,8 @@ public partial class MainWindow : Window
         {
             MessageBox.Show(this, message, "BIBLIOTECA", MessageBoxButton.OK, MessageBoxImage.Information);
         }
+        // StartMaximized is saved back from the window at close, so the window follows it now.
+        WindowState = _settings.Settings.StartMaximized ? WindowState.Maximized : WindowState.Normal;
         RefreshLibrary();
         RefreshStatuses();
         RestartUpdateTimer();
@@ -549,6 +551,7 @@ public partial class MainWindow : Window
     {
         AppSettings settings = _settings.Settings;
         Rect bounds = WindowState == WindowState.Normal ? new Rect(Left, Top, Width, Height) : RestoreBounds;
+        settings.StartMaximized = WindowState == WindowState.Maximized;
         settings.WindowLeft = bounds.Left;
         settings.WindowTop = bounds.Top;
         settings.WindowWidth = bounds.Width;

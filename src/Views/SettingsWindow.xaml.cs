@@ -55,7 +55,7 @@ public partial class SettingsWindow : ThemedWindow
     }
 
     /// <summary>
-    /// Saving first records the library path; only when the path changes does the move run, and it
+    /// Saving first stores the settings; only when the library path changes does the move run, and it
     /// locks every input except CANCELAR until it ends.
     /// </summary>
     private async void SaveButton_Click(object sender, RoutedEventArgs e)

@@ -93,6 +93,46 @@ public class AccountTests
     }
 
     [Fact]
+    public async Task ARememberedSessionIsRestoredAtTheNextStartUntilSignOut()
+    {
+        using var setup = new Setup();
+        await setup.Account.LoginAsync("ana", Setup.Password, true);
+        var file = Path.Combine(setup.Root, "session.dat");
+        Assert.True(File.Exists(file));
+
+        using var nextStart = new AccountService(setup.Root, setup.Server);
+        await nextStart.RestoreAsync();
+        Assert.Equal("ana", nextStart.User!.Username);
+        Assert.True(nextStart.Remember);
+        Assert.True(nextStart.HasSession);
+
+        await nextStart.LogoutAsync();
+        Assert.False(File.Exists(file));
+        using var afterSignOut = new AccountService(setup.Root, setup.Server);
+        await afterSignOut.RestoreAsync();
+        Assert.Null(afterSignOut.User);
+        Assert.False(afterSignOut.HasSession);
+    }
+
+    [Fact]
+    public async Task NoSessionIsRestoredFromAPlainFileOrKeptForATemporaryPassword()
+    {
+        using var setup = new Setup();
+        var file = Path.Combine(setup.Root, "session.dat");
+        File.WriteAllBytes(file, "{\"Username\":\"ana\"}"u8.ToArray());
+
+        await setup.Account.RestoreAsync();
+        Assert.Null(setup.Account.User);
+        Assert.False(setup.Account.HasSession);
+        Assert.False(File.Exists(file));
+
+        setup.Server.AddUser("ben", Setup.Password, mustChangePassword: true);
+        await setup.Account.LoginAsync("ben", Setup.Password, true);
+        Assert.True(setup.Account.HasSession);
+        Assert.False(File.Exists(file));
+    }
+
+    [Fact]
     public async Task TheCatalogueLoadsSignedInAndReportsWhyItCannot()
     {
         using var setup = new Setup();

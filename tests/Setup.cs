@@ -31,7 +31,7 @@ public sealed class Setup : IDisposable
         Installer = new GameDownloadService(Library, Downloads, new HashService());
     }
 
-    /// <summary>Signed in with remember off: remembered sessions need Windows DPAPI.</summary>
+    /// <summary>Signed in with remember off, so nothing is written to session.dat.</summary>
     public static async Task<Setup> SignedIn()
     {
         var setup = new Setup();

@@ -451,7 +451,7 @@ public partial class MainWindow : Window
         DownloadQueueWindow window = new(_queue, Enqueue, UpdateAll, entry => _queue.Remove(entry), Retry,
             () => _currentDownload?.Cancel()) { Owner = this };
         void Refresh() => window.Refresh(Games.Where(g => g.HasDownload).ToList(), Games.Any(UpdateAvailable),
-            _currentDownload is not null,
+            _queue.IsRunning,
             entry => entry.State is QueueState.Failed or QueueState.Cancelled && Games.Any(g => g.Id == entry.Game.Id && g.HasDownload));
         _queue.Changed += Refresh;
         Refresh();

@@ -90,6 +90,21 @@ public class AccountTests
         setup.Server.Available = false;
         Assert.False(await setup.Account.LogoutAsync());
         Assert.False(setup.Account.HasSession);
+
+        setup.Server.Available = true;
+        await setup.Account.LoginAsync("ana", Setup.Password, true);
+        using var slow = new AccountService(setup.Root, new TimingOut());
+        await Assert.ThrowsAsync<AccountException>(slow.RestoreAsync);
+        Assert.Equal(ConnectionState.ServerUnavailable, (await slow.LoadAsync()).State);
+        Assert.False(await slow.LogoutAsync());
+        Assert.False(slow.HasSession);
+    }
+
+    /// <summary>Fails each request as HttpClient does when its time-out ends.</summary>
+    private sealed class TimingOut : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            throw new TaskCanceledException("Tiempo agotado.", new TimeoutException());
     }
 
     [Fact]

@@ -25,6 +25,8 @@ public class GameInstallTests
         Assert.Equal("1.0", new SettingsService(setup.Root).Settings.InstalledGameVersions["aurora"]);
         Assert.NotEmpty(progress.Reports);
         Assert.Empty(setup.WorkFiles());
+        game.Executable = "../Aurora.exe";
+        Assert.Throws<InvalidDataException>(() => new GameLauncherService().Launch(game, setup.GameFolder));
     }
 
     [Fact]

@@ -35,11 +35,6 @@ public sealed partial class AccountService : IPrivateCatalogLoader
         {
             return new ManifestLoadResult(null, ConnectionState.Offline, ex.Message);
         }
-        // HttpClient reports its own time-out as a cancellation.
-        catch (OperationCanceledException)
-        {
-            return new ManifestLoadResult(null, ConnectionState.Offline, "El servidor ha tardado demasiado en responder.");
-        }
         catch (AccountException ex)
         {
             return new ManifestLoadResult(null, ConnectionState.ServerUnavailable, ex.Message);

@@ -212,6 +212,8 @@ public sealed partial class AccountService : IDisposable, IDownloadAuthorization
             return JsonDocument.Parse(bytes.AsMemory(0, (int)Math.Min(bytes.Length, 4 * 1024 * 1024)));
         }
         catch (HttpRequestException) { throw new AccountException("No puedo comunicar con belvezo.example en este momento."); }
+        // HttpClient reports its own time-out as a cancellation.
+        catch (TaskCanceledException) { throw new AccountException("El servidor ha tardado demasiado en responder."); }
     }
 
     public void Dispose() => _http.Dispose();

@@ -6,9 +6,9 @@ public class GameLauncherService
 {
     public bool Launch(GameManifest game, string gamePath)
     {
-        // The executable path is combined without Resolve's validation; a missing file returns
-        // false instead of throwing.
-        var exe = Path.Combine(gamePath, game.Executable);
+        // Resolve keeps the executable inside the game folder and throws for any other path; a
+        // missing file returns false instead of throwing.
+        var exe = GameIntegrityService.Resolve(gamePath, game.Executable);
         if (!File.Exists(exe))
             return false;
         // UseShellExecute lets the system start the executable with the game folder as its working

@@ -340,7 +340,7 @@ public partial class MainWindow : Window
                 return;
             }
         }
-        catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
+        catch (Exception ex) when (ex is Win32Exception or InvalidOperationException or InvalidDataException or IOException)
         {
             ShowError("NO SE HA PODIDO INICIAR EL JUEGO", ex);
             return;

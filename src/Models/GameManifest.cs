@@ -14,7 +14,7 @@ public class GameManifest
     /// Needs an absolute http or https link and a 64-hex Sha256 in either case; an empty hash
     /// therefore blocks the download.
     /// </summary>
-    [JsonIgnore] public bool HasDownload => DownloadAvailable && Uri.TryCreate(Download, UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp) && Sha256?.Length == 64 && System.Linq.Enumerable.All(Sha256, Uri.IsHexDigit);
+    [JsonIgnore] public bool HasDownload => DownloadAvailable && Uri.TryCreate(Download, UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp) && Sha256?.Length == 64 && Sha256.All(Uri.IsHexDigit);
     public bool DownloadAvailable { get; set; } = true;
     public string Executable { get; set; } = "";
     public string Cover { get; set; } = "";

@@ -209,7 +209,7 @@ public sealed partial class AccountService : IDisposable, IDownloadAuthorization
             }
             byte[] bytes = await response.Content.ReadAsByteArrayAsync();
             // Parsing is limited to 4 MiB, the same as MaxResponseContentBufferSize.
-            return JsonDocument.Parse(bytes.AsMemory(0, (int)Math.Min(bytes.Length, 4 * 1024 * 1024)));
+            return JsonDocument.Parse(bytes.AsMemory(0, Math.Min(bytes.Length, 4 * 1024 * 1024)));
         }
         catch (HttpRequestException) { throw new AccountException("No puedo comunicar con belvezo.example en este momento."); }
         // HttpClient reports its own time-out as a cancellation.

@@ -87,7 +87,7 @@ public class LauncherUpdateService
 
             // Cancellation after verification still discards the zip through the catch block.
             cancellationToken.ThrowIfCancellationRequested();
-            _logService.Info($"Talmerel update SHA-256 verified.");
+            _logService.Info("Talmerel update SHA-256 verified.");
             return zipPath;
         }
         catch
